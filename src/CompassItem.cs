@@ -18,6 +18,8 @@ public static class CompassItem
     private static Sprite s_icon;
     private static readonly MethodInfo s_addWord = AccessTools.Method(typeof(Localization), "AddWord");
     private static readonly MethodInfo s_updateRegisters = AccessTools.Method(typeof(ObjectDB), "UpdateRegisters");
+    // Each attunement requirement on the recipe, with the quality it makes.
+    public static readonly Dictionary<Piece.Requirement, int> TierRequirements = new Dictionary<Piece.Requirement, int>();
 
     public static bool Enabled { get { return StarNavPlugin.CompassEnabled.Value; } }
 
@@ -58,7 +60,7 @@ public static class CompassItem
         shared.m_equipStatusEffect = null;                      // wishbone points to nearest dungeon
         shared.m_setStatusEffect = null;
         shared.m_maxStackSize = 1;
-        shared.m_maxQuality = 1;
+        shared.m_maxQuality = BossAltars.Territories.Length + 1;
         shared.m_weight = 0.5f;
         shared.m_value = 60;
         shared.m_teleportable = true;
@@ -130,7 +132,17 @@ public static class CompassItem
             s_recipe.m_minStationLevel = StarNavPlugin.CompassStationLevel.Value;
         }
         s_recipe.m_craftingStation = FindWorkbench() ?? s_recipe.m_craftingStation;
-        s_recipe.m_resources = ParseRequirements(db, StarNavPlugin.CompassRecipe.Value);
+        List<Piece.Requirement> resources = new List<Piece.Requirement>(ParseRequirements(db, StarNavPlugin.CompassRecipe.Value));
+        TierRequirements.Clear();
+        for (int i = 0; i < StarNavPlugin.TierMaterials.Length; i++)
+        {
+            foreach (Piece.Requirement requirement in ParseRequirements(db, StarNavPlugin.TierMaterials[i].Value))
+            {
+                TierRequirements[requirement] = i + 2;
+                resources.Add(requirement);
+            }
+        }
+        s_recipe.m_resources = resources.ToArray();
         if (!db.m_recipes.Contains(s_recipe))
         {
             db.m_recipes.Add(s_recipe);
@@ -406,6 +418,19 @@ internal static class Localization_SetupLanguage_Patch
     }
 }
 
+// An attunement requirement is charged only when the quality it makes is crafted.
+[HarmonyPatch(typeof(Piece.Requirement), nameof(Piece.Requirement.GetAmount))]
+internal static class Requirement_GetAmount_Patch
+{
+    private static void Postfix(Piece.Requirement __instance, int qualityLevel, ref int __result)
+    {
+        if (CompassItem.TierRequirements.TryGetValue(__instance, out int quality))
+        {
+            __result = qualityLevel == quality ? __instance.m_amount : 0;
+        }
+    }
+}
+
 // Using the local player's compass toggles the compass view instead of the normal use.
 [HarmonyPatch(typeof(Humanoid), "UseItem")]
 internal static class Humanoid_UseItem_Patch
@@ -425,7 +450,7 @@ internal static class Humanoid_UseItem_Patch
         {
             return true;
         }
-        CompassHud.Instance?.ToggleRaised();
+        CompassHud.Instance?.ToggleRaised(item);
         return false;
     }
 }

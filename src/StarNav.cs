@@ -380,7 +380,7 @@ namespace StarNav
         /// </summary>
         private void OnDestroy()
         {
-            _harmony?.UnpatchSelf();
+            _harmony?.UnpatchAll(GUID);
         }
     }
 
