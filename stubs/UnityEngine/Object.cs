@@ -69,12 +69,7 @@ namespace UnityEngine
         public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => (T)Clone(original, parent, worldPositionStays);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => Instantiate(original, position, rotation, null);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object
-        {
-            var copy = (T)Clone(original, parent, true);
-            Transform t = copy is GameObject g ? g.transform : (copy as Component)?.transform;
-            if (t != null) { t.position = position; t.rotation = rotation; }
-            return copy;
-        }
+            => (T)Clone(original, parent, true, position, rotation);
 
         // Meshes, materials and other assets copy themselves.
         internal virtual Object CloneAsset()
@@ -84,7 +79,7 @@ namespace UnityEngine
             return o;
         }
 
-        static Object Clone(Object original, Transform parent, bool worldStays)
+        static Object Clone(Object original, Transform parent, bool worldStays, Vector3? position = null, Quaternion? rotation = null)
         {
             if (!(original is GameObject) && !(original is Component))
             {
@@ -101,6 +96,7 @@ namespace UnityEngine
             Transform t = root.transform;
             if (parent == null || worldStays) { t.localPosition = src.transform.position; t.localRotation = src.transform.rotation; }
             t.SetParent(parent, worldStays);
+            if (position.HasValue) { t.position = position.Value; t.rotation = rotation.Value; }   // placed before it wakes
             root.SetActive(src.activeSelf);   // wakes the copy if it is active in the hierarchy
             return map[original];
         }

@@ -86,6 +86,15 @@ namespace StarNav.Tests
             Assert.Contains("Placed Viti (Meadows)", output);
         }
 
+        [Fact]
+        public void LookPinsTheLookOfAutomaticVitisThatStartAfterwards()
+        {
+            string output = Session.Run(Session.Debug, "/spawn StarNav_Viti 0 5", "starnav look mist", "/spawn StarNav_Viti 0 9", "/wait 1", "/scene Part_piece_groundtorch");
+            Assert.Contains("(debug) Viti look: Mistlands (for Vitis placed from now on)", output);
+            Assert.Contains("Variant_1/Part_piece_groundtorch at (0.0, 0.9, 5.0)", output);
+            Assert.Contains("Variant_512/Part_piece_groundtorch at (0.0, 0.9, 9.0)", output);
+        }
+
         private static string Config() =>
             File.ReadAllText(Path.Combine(Session.LastFolder, "BepInEx", "config", "author.starnav.cfg"));
 
