@@ -479,8 +479,8 @@ public static class GameWorld
             if (filter != null && path.IndexOf(filter, StringComparison.OrdinalIgnoreCase) < 0) continue;
             r.GetPropertyBlock(block);
             Color c = r.sharedMaterial != null ? r.sharedMaterial.color : Color.white;
-            foreach (string key in new[] { "_Color", "_RendererColor" })
-                if (block.GetColor(key) != default(Color)) c = block.GetColor(key);
+            if (block.GetColor("_Color") != default(Color)) c = block.GetColor("_Color");
+            if (block.GetColor("_RendererColor") != default(Color)) c *= block.GetColor("_RendererColor");   // the tint multiplies
             Vector3 p = r.transform.position, s = r.transform.lossyScale;
             lines.Add($"{path} at ({p.x:0.0}, {p.y:0.0}, {p.z:0.0}) scale ({s.x:0.##}, {s.y:0.##}, {s.z:0.##}) colour ({c.r:0.00}, {c.g:0.00}, {c.b:0.00}, {c.a:0.00})");
         }
