@@ -6,11 +6,13 @@ using Xunit;
 namespace StarNav.Tests
 {
     // The rules the jobs rest on, called directly.
+    [Collection("in-process")]
     public class RuleTests
     {
         [Fact]
         public void StarVisibilityTakesTheWorseOfFogAndCloudTimesNightAndWet()
         {
+            var kept = (StarNavPlugin.FogClearDensity, StarNavPlugin.FogThickDensity, StarNavPlugin.CloudClearOpacity, StarNavPlugin.CloudOvercastOpacity);
             var config = new ConfigFile(Path.Combine(Path.GetTempPath(), "starnav-rules-" + System.Guid.NewGuid() + ".cfg"), false);
             StarNavPlugin.FogClearDensity = config.Bind("s", "FogClear", 0.013f, "");
             StarNavPlugin.FogThickDensity = config.Bind("s", "FogThick", 0.045f, "");
@@ -41,6 +43,7 @@ namespace StarNav.Tests
             Assert.Equal(0.5f, StarNavPlugin.SkyState.StarVisibility(), 3);
             StarNavPlugin.SkyState.NightInt = 0.1f;                    // day
             Assert.Equal(0f, StarNavPlugin.SkyState.StarVisibility(), 3);
+            (StarNavPlugin.FogClearDensity, StarNavPlugin.FogThickDensity, StarNavPlugin.CloudClearOpacity, StarNavPlugin.CloudOvercastOpacity) = kept;
         }
 
         [Fact]
