@@ -36,6 +36,7 @@ namespace StarNav.Tests
             Assert.Contains("StarNav_Compass (Compass) x1 quality 2", first);
             Assert.Contains("Bronze (Bronze) x1", first);
             Assert.DoesNotContain("Flint", first);
+            Assert.DoesNotContain("Resin", first);
             Assert.Contains("Missing requirements", output);
             Assert.Contains("Bronze (Bronze) x1", output.Substring(output.LastIndexOf("> /inventory")));
 
