@@ -109,8 +109,10 @@ namespace StarNav.Tests
             Assert.Contains("Meadows altar at (500, 0)", after);
             Assert.Contains("Swamp altar at (2500, 0)", after);
 
-            string far = Session.Run(null, "/goto 420 0", "/wait 4", "starnav altars");
+            string far = Session.Run(null, "/goto 420 0", "/wait 4", "starnav altars", "/vegvisir 500 0", "/vegvisir 500 0", "starnav altars");
             Assert.Contains("No boss altars known to this character yet.", far);
+            Assert.Single(Regex.Matches(far, "Boss altar recorded"));
+            Assert.Single(Regex.Matches(far, "Meadows altar at"));
         }
 
         private static string Between(string text, string from, string to)

@@ -53,6 +53,21 @@ namespace StarNav.Tests
         }
 
         [Fact]
+        public void RefundsFollowThePaidRecordElseTheCost()
+        {
+            string output = Session.Run("[1 - General]\nDebugCommands = true\n[5 - Viti]\nCost = , wood:3,NoSuch:2,Stone:x\n",
+                "/spawn StarNav_Viti 0 3", "/wait 1", "/remove", "/inventory", "/spawn StarNav_Viti_1 0 3", "/wait 1", "/remove", "/inventory",
+                "starnav free", "/build StarNav_Viti_1", "/remove", "/inventory");
+            Assert.Contains("Viti cost: unknown item 'NoSuch'", output);
+            string[] inventories = output.Split("> /inventory").Skip(1).ToArray();
+            Assert.Equal(3, Total(inventories[0], "Wood"));               // an automatic one without a record: today's cost
+            Assert.Equal(1, Total(inventories[0], "Stone"));
+            Assert.Equal(4, Total(inventories[1], "Wood"));               // a biome variant without a record: one Wood
+            Assert.Equal(4, Total(inventories[2], "Wood"));               // built free: nothing
+            Assert.Equal(1, Total(inventories[2], "Stone"));
+        }
+
+        [Fact]
         public void BeamsShineByTheirBiomeStrongerAtNightFadingFarAndLightTheRain()
         {
             string output = Session.Run(Session.Debug, "starnav free", "/build StarNav_Viti_1", "starnav tod 0", "/wait 3", "/scene VitiBeam",
