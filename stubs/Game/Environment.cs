@@ -31,7 +31,6 @@ public class WorldGenerator
     public Heightmap.Biome GetBiome(Vector3 point) => GetBiome(point.x, point.z);
     public Heightmap.Biome GetBiome(float wx, float wy) =>
         s_rings[Mathf.Min(s_rings.Length - 1, (int)(Mathf.Sqrt(wx * wx + wy * wy) / 1000f))];
-    public float GetHeight(float wx, float wy) => 0f;
 }
 
 [Serializable]
@@ -63,8 +62,6 @@ public class EnvMan : MonoBehaviour
     // 0 = midnight, 0.25 = sunrise, 0.5 = noon, 0.75 = sunset.
     public float GetDayFraction() => m_debugTimeOfDay ? m_debugTime : (float)(Now % m_dayLengthSec / m_dayLengthSec);
     public static bool IsNight() { float f = instance.GetDayFraction(); return f < 0.25f || f > 0.75f; }
-    public static bool IsDay() => !IsNight();
-    public EnvSetup GetCurrentEnvironment() => m_currentEnv;
 
     void Update()
     {

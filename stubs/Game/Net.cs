@@ -35,7 +35,6 @@ public class ZDO
 
     public bool IsValid() => ZDOMan.instance.m_objects.Contains(this);
     public bool IsOwner() => m_owner == ZDOMan.GetSessionID();
-    public void SetOwner(long uid) => m_owner = uid;
 
     public void Set(int hash, string value) => m_values[hash] = value;
     public void Set(int hash, long value) => m_values[hash] = value;
@@ -44,10 +43,7 @@ public class ZDO
     public void Set(int hash, Vector3 value) => m_values[hash] = value;
     T Get<T>(int hash, T defaultValue) => m_values.TryGetValue(hash, out var v) && v is T t ? t : defaultValue;
     public string GetString(int hash, string defaultValue = "") => Get(hash, defaultValue);
-    public long GetLong(int hash, long defaultValue = 0L) => Get(hash, defaultValue);
-    public int GetInt(int hash, int defaultValue = 0) => Get(hash, defaultValue);
     public float GetFloat(int hash, float defaultValue = 0f) => Get(hash, defaultValue);
-    public Vector3 GetVec3(int hash, Vector3 defaultValue) => Get(hash, defaultValue);
 }
 
 public class ZDOMan

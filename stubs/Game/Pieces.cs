@@ -39,12 +39,6 @@ public class Piece : MonoBehaviour
         if (nview != null && nview.IsOwner()) nview.GetZDO().Set(s_creatorHash, uid);
     }
 
-    public long GetCreator()
-    {
-        var nview = GetComponent<ZNetView>();
-        return nview != null && nview.IsValid() ? nview.GetZDO().GetLong(s_creatorHash) : 0L;
-    }
-
     // The world modifier under which building costs nothing.
     public string FreeBuildKey() => "nobuildcost";
 

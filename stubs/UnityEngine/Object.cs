@@ -22,7 +22,6 @@ namespace UnityEngine
         public Object() { m_id = ++s_lastId; s_live.Add(m_id, this); }
 
         public virtual string name { get => m_name; set => m_name = value; }
-        public int GetInstanceID() => m_id;
         public override string ToString() => m_dead ? "null" : $"{name} ({GetType().FullName})";
         public override bool Equals(object other) => other is Object o ? this == o : other == null && m_dead;
         public override int GetHashCode() => m_id;
@@ -318,8 +317,6 @@ namespace UnityEngine
         }
 
         public Transform root => m_parent != null ? m_parent.root : this;
-        public int childCount => m_children.Count;
-        public Transform GetChild(int index) => m_children[index];
         public IEnumerator GetEnumerator() => m_children.ToArray().GetEnumerator();
         public bool IsChildOf(Transform parent)
         {

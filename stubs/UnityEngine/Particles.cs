@@ -38,20 +38,6 @@ namespace UnityEngine
         public GradientColorKey[] colorKeys { get => (GradientColorKey[])m_colorKeys.Clone(); set => m_colorKeys = value.OrderBy(k => k.time).ToArray(); }
         public GradientAlphaKey[] alphaKeys { get => (GradientAlphaKey[])m_alphaKeys.Clone(); set => m_alphaKeys = value.OrderBy(k => k.time).ToArray(); }
         public void SetKeys(GradientColorKey[] colorKeys, GradientAlphaKey[] alphaKeys) { this.colorKeys = colorKeys; this.alphaKeys = alphaKeys; }
-
-        // Linear between the keys; held flat before the first and after the last.
-        public Color Evaluate(float time)
-        {
-            var k = m_colorKeys;
-            Color c = k[0].color;
-            for (int i = 1; i < k.Length; i++)
-                if (time > k[i - 1].time) c = Color.Lerp(k[i - 1].color, k[i].color, Mathf.InverseLerp(k[i - 1].time, k[i].time, time));
-            var a = m_alphaKeys;
-            c.a = a[0].alpha;
-            for (int i = 1; i < a.Length; i++)
-                if (time > a[i - 1].time) c.a = Mathf.Lerp(a[i - 1].alpha, a[i].alpha, Mathf.InverseLerp(a[i - 1].time, a[i].time, time));
-            return c;
-        }
     }
 
     [RequireComponent(typeof(ParticleSystemRenderer))]

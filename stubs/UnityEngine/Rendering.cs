@@ -177,14 +177,12 @@ namespace UnityEngine
     public sealed class MaterialPropertyBlock
     {
         internal readonly PropertyStore m_p = new PropertyStore();
-        public bool isEmpty => m_p.f.Count + m_p.v.Count + m_p.t.Count == 0;
         public void Clear() => m_p.Clear();
         public void SetFloat(string name, float value) => m_p.f[Shader.PropertyToID(name)] = value;
         public float GetFloat(string name) => m_p.f.TryGetValue(Shader.PropertyToID(name), out float x) ? x : 0f;
         public void SetColor(string name, Color value) => m_p.v[Shader.PropertyToID(name)] = value;
         public Color GetColor(string name) => m_p.v.TryGetValue(Shader.PropertyToID(name), out var x) ? x : default;
         public void SetVector(string name, Vector4 value) => m_p.v[Shader.PropertyToID(name)] = value;
-        public Vector4 GetVector(string name) => m_p.v.TryGetValue(Shader.PropertyToID(name), out var x) ? x : default;
         public void SetTexture(string name, Texture value) => m_p.t[Shader.PropertyToID(name)] = value;
         public Texture GetTexture(string name) => m_p.t.TryGetValue(Shader.PropertyToID(name), out var x) ? x : null;
     }
@@ -300,7 +298,7 @@ namespace UnityEngine
         public static CameraCallback onPreCull;
         internal static readonly List<Camera> s_all = new List<Camera>();
 
-        public float fieldOfView = 60f, nearClipPlane = 0.3f, farClipPlane = 1000f, depth;
+        public float nearClipPlane = 0.3f, farClipPlane = 1000f, depth;
         public int cullingMask = -1;
         public CameraClearFlags clearFlags = CameraClearFlags.Skybox;
         public bool allowHDR = true;
@@ -349,11 +347,5 @@ namespace UnityEngine
         public static implicit operator LayerMask(int intVal) => new LayerMask { value = intVal };
         public static int NameToLayer(string layerName) => Array.IndexOf(s_names, layerName);
         public static string LayerToName(int layer) => layer >= 0 && layer < 32 ? s_names[layer] ?? "" : "";
-        public static int GetMask(params string[] layerNames)
-        {
-            int m = 0;
-            foreach (var n in layerNames) { int l = NameToLayer(n); if (l >= 0) m |= 1 << l; }
-            return m;
-        }
     }
 }

@@ -12,7 +12,6 @@ namespace UnityEngine
         public virtual int height => h;
         public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
         public TextureWrapMode wrapMode { get; set; }
-        public int anisoLevel { get; set; } = 1;
     }
 
     // Row 0 is the bottom, as in Unity.
@@ -52,15 +51,8 @@ namespace UnityEngine
             return y * w + x;
         }
 
-        public Color GetPixel(int x, int y) => px[Index(x, y)];
         public void SetPixel(int x, int y, Color c) => px[Index(x, y)] = c;
         public Color32[] GetPixels32() => (Color32[])px.Clone();
-        public Color[] GetPixels()
-        {
-            var c = new Color[px.Length];
-            for (int i = 0; i < c.Length; i++) c[i] = px[i];
-            return c;
-        }
 
         public void SetPixels32(Color32[] colors)
         {
