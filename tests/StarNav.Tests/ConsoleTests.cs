@@ -34,9 +34,9 @@ namespace StarNav.Tests
         [Fact]
         public void HudTogglesTheStripModeAndSavesIt()
         {
-            string output = Session.Run(null, "starnav hud");
+            string output = Session.Run(null, out string folder, "starnav hud");
             Assert.Contains("Compass HUD strip mode: on (wear it in the utility slot)", output);
-            Assert.Contains("HudStrip = true", Config());
+            Assert.Contains("HudStrip = true", Config(folder));
         }
 
         [Fact]
@@ -51,8 +51,8 @@ namespace StarNav.Tests
         [Fact]
         public void LinesToggleWithTheSkyAndRefuseWithoutIt()
         {
-            Assert.Contains("Constellation lines: on", Session.Run(Session.Sky, "starnav lines"));
-            Assert.Contains("ShowConstellationLines = true", Config());
+            Assert.Contains("Constellation lines: on", Session.Run(Session.Sky, out string folder, "starnav lines"));
+            Assert.Contains("ShowConstellationLines = true", Config(folder));
             string off = Session.Run(Session.Debug, "starnav lines", "starnav time", "starnav sky");
             Assert.Equal(3, Count(off, "The star sky is off (StarSky=false in the config)."));
             string noDebug = Session.Run("[1 - General]\nStarSky = true\n", "starnav sky", "starnav items", "starnav free");
@@ -95,8 +95,8 @@ namespace StarNav.Tests
             Assert.Contains("Variant_512/Part_piece_groundtorch at (0.0, 0.9, 9.0)", output);
         }
 
-        private static string Config() =>
-            File.ReadAllText(Path.Combine(Session.LastFolder, "BepInEx", "config", "author.starnav.cfg"));
+        private static string Config(string folder) =>
+            File.ReadAllText(Path.Combine(folder, "BepInEx", "config", "author.starnav.cfg"));
 
         private static int Count(string text, string part)
         {

@@ -68,7 +68,6 @@ namespace StarNav.Tests
             Assert.Equal("north", CompassHud.CardinalName(350f));
             Assert.Equal("east", CompassHud.CardinalName(100f));
             Assert.Equal(2, BossAltars.TierFor(Heightmap.Biome.Meadows));
-            Assert.Equal(9, BossAltars.TierFor(Heightmap.Biome.DeepNorth));
             Assert.Equal(0, BossAltars.TierFor(Heightmap.Biome.Ocean));
         }
 

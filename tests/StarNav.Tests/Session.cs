@@ -19,11 +19,14 @@ namespace StarNav.Tests
             return dir.FullName;
         }
 
-        public static string Run(string config, params string[] lines) => Run(config, true, lines);
+        public static string Run(string config, params string[] lines) => Run(config, true, out _, lines);
 
-        public static string Run(string config, bool console, params string[] lines)
+        // folder: this run's working folder, with its BepInEx/config.
+        public static string Run(string config, out string folder, params string[] lines) => Run(config, true, out folder, lines);
+
+        public static string Run(string config, bool console, out string folder, params string[] lines)
         {
-            string folder = Path.Combine(Path.GetTempPath(), "starnav-" + Guid.NewGuid().ToString("N"));
+            folder = Path.Combine(Path.GetTempPath(), "starnav-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Path.Combine(folder, "BepInEx", "config"));
             if (config != null)
                 File.WriteAllText(Path.Combine(folder, "BepInEx", "config", "author.starnav.cfg"), config);
@@ -42,13 +45,9 @@ namespace StarNav.Tests
                 process.StandardInput.Close();
                 string output = process.StandardOutput.ReadToEnd();
                 process.WaitForExit();
-                LastFolder = folder;
                 return output;
             }
         }
-
-        // The working folder of the last run, with its BepInEx/config and LogOutput.log.
-        public static string LastFolder { get; private set; }
 
         public const string Sky = "[1 - General]\nStarSky = true\nDebugCommands = true\n";
         public const string Debug = "[1 - General]\nDebugCommands = true\n";

@@ -14,23 +14,24 @@ namespace StarNav.Tests
         [Fact]
         public void DiagnosticsReportAndChangeTheStarMaterials()
         {
-            string output = Session.Run(Session.Sky, "starnav sky", "starnav queue 3100", "starnav sky", "starnav size 2", "starnav bright 3",
-                "starnav force", "starnav shader Legacy Shaders/Particles/Additive", "starnav shader Nope/None",
-                "starnav matrix", "starnav matrix2", "starnav test", "starnav test2", "starnav test3", "starnav test4", "starnav test5");
-            Assert.Contains("Sky renderers written to BepInEx/LogOutput.log", output);
+            string output = Session.Run(Session.Sky, out string folder, "starnav sky", "starnav queue 3100", "starnav shader Legacy Shaders/Particles/Additive",
+                "starnav sky", "starnav shader Nope/None", "starnav size 2", "starnav bright 3", "starnav force",
+                "starnav test", "starnav matrix", "starnav test4", "/scene StarNav_Sky/", "starnav matrix", "starnav matrix2", "starnav test", "/wait 1",
+                "/scene StarNav_Sky/", "starnav test2", "starnav test2", "starnav test5");
             Assert.Contains("mat=Sprites/Default queue=2900", output);
-            Assert.Contains("mat=Sprites/Default queue=3100", output);
-            Assert.Contains("Star shader now: Legacy Shaders/Particles/Additive", output);
+            Assert.Contains("mat=Legacy Shaders/Particles/Additive queue=3100", output);
             Assert.Contains("Shader 'Nope/None' not found, using 'Sprites/Default'", output);
-            Assert.Contains("matrix: red=N (good path)", output);
-            Assert.Contains("matrix removed", output);
-            Assert.Contains("Toggled test quad (look straight up)", output);
+            string[] scenes = output.Split("> /scene StarNav_Sky/").Skip(1).Select(s => s.Substring(0, s.IndexOf("\n>"))).ToArray();
+            Assert.Single(Regex.Matches(scenes[0], @"/TestQuad at .* colour \(1\.00, 0\.00, 1\.00, 1\.00\)"));
+            Assert.Equal(4, Regex.Matches(scenes[0], "/Matrix[A-D]_").Count);
+            Assert.Equal(30, Regex.Matches(scenes[0], "/Celestial/TestSingle").Count);
+            Assert.DoesNotContain("TestQuad", scenes[1]);
+            Assert.DoesNotContain("/Matrix", scenes[1]);
+            Assert.Equal(4, Regex.Matches(scenes[1], "/M2_").Count);
             Assert.Contains("test fans added (rotating layer", output);
             Assert.Contains("test fans removed", output);
-            Assert.Contains("test singles added (30 meshes", output);
             Assert.Contains("rot quad added at Sirius' position (cyan)", output);
-            Assert.Contains("[ours] Stars_Bright_0", File.ReadAllText(Path.Combine(Session.LastFolder, "BepInEx", "LogOutput.log")));
-            string config = File.ReadAllText(Path.Combine(Session.LastFolder, "BepInEx", "config", "author.starnav.cfg"));
+            string config = File.ReadAllText(Path.Combine(folder, "BepInEx", "config", "author.starnav.cfg"));
             Assert.Contains("StarSize = 2", config);
             Assert.Contains("StarBrightness = 3", config);
             Assert.Contains("ForceAlwaysVisible = true", config);

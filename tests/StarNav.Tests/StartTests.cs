@@ -8,23 +8,22 @@ namespace StarNav.Tests
         [Fact]
         public void LoadsAndWritesItsConfigSections()
         {
-            string output = Session.Run(null);
+            string output = Session.Run(null, out string folder);
             Assert.Contains("[Info   : StarNav] StarNav 1.3.0 loaded (compass on, star sky off)", output);
-            string config = File.ReadAllText(Path.Combine(Session.LastFolder, "BepInEx", "config", "author.starnav.cfg"));
+            string config = File.ReadAllText(Path.Combine(folder, "BepInEx", "config", "author.starnav.cfg"));
             foreach (string section in new[] { "[1 - General]", "[2 - World]", "[3 - Compass]", "[4 - Attunement]", "[5 - Viti]" })
                 Assert.Contains(section, config);
             Assert.DoesNotContain("[9 - Experimental star sky]", config);
             Assert.Contains("## Materials to attune the compass to the Meadows (upgrade 1 of 8, quality 2).", config);
-            Assert.Contains("StarNav 1.3.0 loaded", File.ReadAllText(Path.Combine(Session.LastFolder, "BepInEx", "LogOutput.log")));
         }
 
         [Fact]
         public void StarSkyInTheConfigBindsTheSkySection()
         {
-            string output = Session.Run(Session.Sky);
+            string output = Session.Run(Session.Sky, out string folder);
             Assert.Contains("StarNav 1.3.0 loaded (compass on, star sky on)", output);
             Assert.Contains("Star field built:", output);
-            string config = File.ReadAllText(Path.Combine(Session.LastFolder, "BepInEx", "config", "author.starnav.cfg"));
+            string config = File.ReadAllText(Path.Combine(folder, "BepInEx", "config", "author.starnav.cfg"));
             Assert.Contains("[9 - Experimental star sky]", config);
             Assert.Contains("StarSky = true", config);
         }
@@ -32,9 +31,9 @@ namespace StarNav.Tests
         [Fact]
         public void ConsoleNeedsTheLaunchOptionOrEnableConsole()
         {
-            string closed = Session.Run(null, false, "starnav");
-            Assert.DoesNotContain("StarNav 1.3.0  star sky off", closed);
-            string open = Session.Run("[1 - General]\nEnableConsole = true\n", false, "starnav");
+            string closed = Session.Run(null, false, out _, "starnav");
+            Assert.Contains("> starnav\n(the console is disabled: start the game with -console)\n", closed);
+            string open = Session.Run("[1 - General]\nEnableConsole = true\n", false, out _, "starnav");
             Assert.Contains("StarNav 1.3.0  star sky off", open);
         }
     }

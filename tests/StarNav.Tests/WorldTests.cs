@@ -51,5 +51,29 @@ namespace StarNav.Tests
             }
             Assert.True(meteor);
         }
+
+        [Fact]
+        public void YggdrasilGetsItsLookBackWhenTheOptionIsKeepOrTheTweakGoes()
+        {
+            Renderer tree = Object.FindObjectsOfType<MeshRenderer>().Single(r => r.name == "Yggdrasil");
+            Color original = tree.sharedMaterial.color;
+            StarNavPlugin.Yggdrasil.Value = StarNavPlugin.YggdrasilMode.Hide;
+            YggdrasilTweak.Create();
+            GameWorld.Wait(1f);
+            Assert.False(tree.enabled);
+            StarNavPlugin.Yggdrasil.Value = StarNavPlugin.YggdrasilMode.Keep;
+            GameWorld.Step();
+            Assert.True(tree.enabled && !tree.forceRenderingOff);
+            Assert.Equal(original, tree.sharedMaterial.color);
+
+            StarNavPlugin.YggdrasilDim.Value = 0.5f;
+            StarNavPlugin.Yggdrasil.Value = StarNavPlugin.YggdrasilMode.Dim;
+            GameWorld.Step();
+            Assert.Equal(original.g * 0.5f, tree.sharedMaterial.color.g, 3);
+            Object.Destroy(YggdrasilTweak.Instance.gameObject);
+            GameWorld.Step();
+            Assert.Equal(original, tree.sharedMaterial.color);
+            StarNavPlugin.Yggdrasil.Value = StarNavPlugin.YggdrasilMode.Keep;
+        }
     }
 }
