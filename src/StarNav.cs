@@ -26,7 +26,7 @@ namespace StarNav
     public class StarNavPlugin : BaseUnityPlugin
     {
         /// <summary>
-        /// Serves as both the BepInEx plugin id and the Harmony instance id, so UnpatchSelf in
+        /// Serves as both the BepInEx plugin id and the Harmony instance id, so UnpatchAll(GUID) in
         /// OnDestroy removes exactly the patches applied under this string.
         /// </summary>
         public const string GUID = "author.starnav";

@@ -11,7 +11,7 @@ public class Heightmap : MonoBehaviour
     public enum Biome
     {
         None = 0, Meadows = 1, Swamp = 2, Mountain = 4, BlackForest = 8, Plains = 16, AshLands = 32,
-        DeepNorth = 64, Ocean = 256, Mistlands = 512, All = 895
+        DeepNorth = 64, Ocean = 256, Mistlands = 512
     }
 
     public static Biome FindBiome(Vector3 point) =>

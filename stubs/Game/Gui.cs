@@ -34,8 +34,8 @@ public class Terminal : MonoBehaviour
 
     public class ConsoleCommand
     {
-        public string Command, Description;
-        public bool IsCheat, IsSecret;
+        public string Command;
+        public bool IsCheat;
         readonly ConsoleEvent m_action;
 
         // Registers itself, as the game's commands do.
@@ -44,9 +44,7 @@ public class Terminal : MonoBehaviour
             ConsoleOptionsFetcher optionsFetcher = null, bool alwaysRefreshTabOptions = false, bool remoteCommand = false, bool onlyInGame = false)
         {
             Command = command.ToLowerInvariant();
-            Description = description;
             IsCheat = isCheat;
-            IsSecret = isSecret;
             m_action = action;
             commands[Command] = this;
         }
@@ -65,10 +63,6 @@ public class Terminal : MonoBehaviour
     {
         if (m_terminalInitialized) return;
         m_terminalInitialized = true;
-        new ConsoleCommand("help", "Shows a list of console commands", args =>
-        {
-            foreach (var c in commands.Values.Where(c => !c.IsSecret)) args.Context.AddString(c.Command + " - " + c.Description);
-        });
     }
 
     public void AddString(string text)
@@ -197,7 +191,7 @@ public class HotkeyBar : MonoBehaviour
 
 public class Minimap : MonoBehaviour
 {
-    public enum PinType { Icon0, Icon1, Icon2, Icon3, Death, Bed, Icon4, Shout, None, Boss, Player, RandomEvent, Ping, EventArea }
+    public enum PinType { Boss = 9 }
     public class PinData { public string m_name; public PinType m_type; public Vector3 m_pos; }
 
     public static Minimap instance;
@@ -283,7 +277,7 @@ public class Localization
         "msg_wrongbiome=Can't build that in this biome|msg_cantuse=Can't use that|msg_maxquality=Already at its highest quality|" +
         "msg_pin_added=Location added to the map|msg_crafted=Crafted|msg_added=Picked up|" +
         "piece_workbench=Workbench|piece_workbench_description=A place to craft and build|piece_guardstone=Ward|" +
-        "piece_offerbowl=Altar|item_wishbone=Wishbone|item_hammer=Hammer|item_wood=Wood|item_stone=Stone|" +
+        "item_wishbone=Wishbone|item_hammer=Hammer|item_wood=Wood|item_stone=Stone|" +
         "item_roundlog=Core wood|item_surtlingcore=Surtling core|item_elderbark=Ancient bark|item_ironscrap=Scrap iron|" +
         "item_obsidian=Obsidian|item_crystal=Crystal|item_tar=Tar|item_blackmetalscrap=Black metal scrap|" +
         "item_blackmarble=Black marble|item_yggdrasilwood=Yggdrasil wood|item_grausten=Grausten|" +

@@ -44,7 +44,7 @@ public class ItemDrop : MonoBehaviour
     [Serializable]
     public class ItemData
     {
-        public enum ItemType { None = 0, Material = 1, Consumable = 2, Utility = 18, Tool = 19 }
+        public enum ItemType { Material = 1, Utility = 18, Tool = 19 }
 
         [Serializable]
         public class SharedData
@@ -97,8 +97,6 @@ public class Inventory
             if (item.m_stack == 0) m_inventory.Remove(item);
         }
     }
-
-    public bool RemoveItem(ItemDrop.ItemData item) => m_inventory.Remove(item);
 
     // Tops up stacks of the same item and quality, then takes free slots row by row.
     public bool AddItem(GameObject prefab, int amount, int quality = 1)

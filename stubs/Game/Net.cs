@@ -38,12 +38,8 @@ public class ZDO
 
     public void Set(int hash, string value) => m_values[hash] = value;
     public void Set(int hash, long value) => m_values[hash] = value;
-    public void Set(int hash, int value) => m_values[hash] = value;
-    public void Set(int hash, float value) => m_values[hash] = value;
-    public void Set(int hash, Vector3 value) => m_values[hash] = value;
     T Get<T>(int hash, T defaultValue) => m_values.TryGetValue(hash, out var v) && v is T t ? t : defaultValue;
     public string GetString(int hash, string defaultValue = "") => Get(hash, defaultValue);
-    public float GetFloat(int hash, float defaultValue = 0f) => Get(hash, defaultValue);
 }
 
 public class ZDOMan
@@ -82,7 +78,6 @@ public class ZNetView : MonoBehaviour
     public bool IsValid() => m_zdo != null && m_zdo.IsValid();
     public bool IsOwner() => IsValid() && m_zdo.IsOwner();
     public ZDO GetZDO() => m_zdo;
-    public string GetPrefabName() => Utils.GetPrefabName(gameObject);
 }
 
 public class ZNetScene : MonoBehaviour

@@ -7,8 +7,8 @@ using UnityEngine;
 
 public class Piece : MonoBehaviour
 {
-    public enum PieceCategory { Misc, Crafting, Building, Furniture, Max }
-    [Flags] public enum UsageTagFlags { None = 0, BuildMode = 1 }
+    public enum PieceCategory { Misc, Crafting, Max = 4 }
+    [Flags] public enum UsageTagFlags { BuildMode = 1 }
 
     [Serializable]
     public class Requirement
@@ -128,10 +128,10 @@ public class WearNTear : MonoBehaviour
     }
 }
 
-public class PrivateArea : MonoBehaviour { public float m_radius = 32f; }
-public class CircleProjector : MonoBehaviour { public float m_radius = 32f; }
-public class EffectArea : MonoBehaviour { public string m_type = "PlayerBase"; }
-public class OfferingBowl : MonoBehaviour { public string m_name = "$piece_offerbowl"; }
+public class PrivateArea : MonoBehaviour { }
+public class CircleProjector : MonoBehaviour { }
+public class EffectArea : MonoBehaviour { }
+public class OfferingBowl : MonoBehaviour { }
 
 public class Fireplace : MonoBehaviour
 {

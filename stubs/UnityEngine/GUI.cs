@@ -9,7 +9,7 @@ namespace UnityEngine
         public static int height => 1080;
     }
 
-    public enum EventType { MouseDown, MouseUp, MouseMove, MouseDrag, KeyDown, KeyUp, ScrollWheel, Repaint, Layout }
+    public enum EventType { Repaint = 7 }
 
     public class Event
     {
@@ -17,9 +17,9 @@ namespace UnityEngine
         public EventType type { get; set; }
     }
 
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
-    public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
-    public enum ScaleMode { StretchToFill, ScaleAndCrop, ScaleToFit }
+    public enum TextAnchor { MiddleCenter = 4 }
+    public enum FontStyle { Bold = 1 }
+    public enum ScaleMode { StretchToFill }
 
     public class GUIStyleState
     {
@@ -116,7 +116,6 @@ namespace UnityEngine
             });
         }
 
-        public static void Label(Rect position, string text) => Label(position, text, skin.label);
         public static void Label(Rect position, string text, GUIStyle style) => Record("label", position, text, null, style.normal.textColor * color);
 
         public static void DrawTexture(Rect position, Texture image, ScaleMode scaleMode = ScaleMode.StretchToFill, bool alphaBlend = true, float imageAspect = 0)

@@ -5,13 +5,13 @@ using System.Linq;
 
 namespace UnityEngine
 {
-    public enum ParticleSystemShapeType { Sphere = 0, Hemisphere = 2, Cone = 4, Box = 5, Circle = 10 }
-    public enum ParticleSystemScalingMode { Hierarchy, Local, Shape }
-    public enum ParticleSystemSimulationSpace { Local, World, Custom }
-    public enum ParticleSystemRenderMode { Billboard, Stretch, HorizontalBillboard, VerticalBillboard, Mesh, None }
-    public enum ParticleSystemForceFieldShape { Sphere, Hemisphere, Cylinder, Box }
-    public enum ParticleSystemCurveMode { Constant, Curve, TwoCurves, TwoConstants }
-    public enum ParticleSystemGradientMode { Color, Gradient, TwoColors, TwoGradients, RandomColor }
+    public enum ParticleSystemShapeType { Cone = 4, Box = 5 }
+    public enum ParticleSystemScalingMode { Hierarchy, Local }
+    public enum ParticleSystemSimulationSpace { Local }
+    public enum ParticleSystemRenderMode { Billboard, Stretch }
+    public enum ParticleSystemForceFieldShape { Sphere }
+    public enum ParticleSystemCurveMode { Constant, TwoConstants = 3 }
+    public enum ParticleSystemGradientMode { Color, Gradient, TwoColors }
 
     [Serializable]
     public struct GradientColorKey
@@ -50,7 +50,6 @@ namespace UnityEngine
             public float constantMin, constantMax;
             public MinMaxCurve(float constant) { mode = ParticleSystemCurveMode.Constant; constantMin = constantMax = constant; }
             public MinMaxCurve(float min, float max) { mode = ParticleSystemCurveMode.TwoConstants; constantMin = min; constantMax = max; }
-            public float constant { get => constantMax; set => constantMax = value; }
             public static implicit operator MinMaxCurve(float constant) => new MinMaxCurve(constant);
         }
 
@@ -63,8 +62,6 @@ namespace UnityEngine
             public MinMaxGradient(Color color) : this() { mode = ParticleSystemGradientMode.Color; colorMin = colorMax = color; }
             public MinMaxGradient(Color min, Color max) : this() { mode = ParticleSystemGradientMode.TwoColors; colorMin = min; colorMax = max; }
             public MinMaxGradient(Gradient gradient) : this() { mode = ParticleSystemGradientMode.Gradient; gradientMax = gradient; }
-            public Color color { get => colorMax; set => colorMax = value; }
-            public Gradient gradient { get => gradientMax; set => gradientMax = value; }
             public static implicit operator MinMaxGradient(Color color) => new MinMaxGradient(color);
             public static implicit operator MinMaxGradient(Gradient gradient) => new MinMaxGradient(gradient);
         }

@@ -7,20 +7,20 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
-    public enum LightProbeUsage { Off, BlendProbes, UseProxyVolume = 2, CustomProvided = 4 }
-    public enum ReflectionProbeUsage { Off, BlendProbes, BlendProbesAndSkybox, Simple }
-    public enum BlendMode { Zero, One, DstColor, SrcColor, OneMinusDstColor, SrcAlpha, OneMinusSrcColor, DstAlpha, OneMinusDstAlpha, SrcAlphaSaturate, OneMinusSrcAlpha }
-    public enum CullMode { Off, Front, Back }
-    public enum IndexFormat { UInt16, UInt32 }
+    public enum ShadowCastingMode { Off, On }
+    public enum LightProbeUsage { Off, BlendProbes }
+    public enum ReflectionProbeUsage { Off, BlendProbes }
+    public enum BlendMode { One = 1, SrcAlpha = 5 }
+    public enum CullMode { Off }
+    public enum IndexFormat { }
 }
 
 namespace UnityEngine
 {
-    public enum MotionVectorGenerationMode { Camera, Object, ForceNoMotion }
-    public enum CameraClearFlags { Skybox = 1, SolidColor = 2, Depth = 3, Nothing = 4 }
-    public enum RenderingPath { UsePlayerSettings = -1, VertexLit, Forward, DeferredLighting, DeferredShading }
-    public enum LightType { Spot, Directional, Point, Area }
+    public enum MotionVectorGenerationMode { Object = 1, ForceNoMotion }
+    public enum CameraClearFlags { Skybox = 1 }
+    public enum RenderingPath { UsePlayerSettings = -1, Forward = 1 }
+    public enum LightType { Point = 2 }
 
     public sealed class Mesh : Object
     {
@@ -177,14 +177,11 @@ namespace UnityEngine
     public sealed class MaterialPropertyBlock
     {
         internal readonly PropertyStore m_p = new PropertyStore();
-        public void Clear() => m_p.Clear();
         public void SetFloat(string name, float value) => m_p.f[Shader.PropertyToID(name)] = value;
-        public float GetFloat(string name) => m_p.f.TryGetValue(Shader.PropertyToID(name), out float x) ? x : 0f;
         public void SetColor(string name, Color value) => m_p.v[Shader.PropertyToID(name)] = value;
         public Color GetColor(string name) => m_p.v.TryGetValue(Shader.PropertyToID(name), out var x) ? x : default;
         public void SetVector(string name, Vector4 value) => m_p.v[Shader.PropertyToID(name)] = value;
         public void SetTexture(string name, Texture value) => m_p.t[Shader.PropertyToID(name)] = value;
-        public Texture GetTexture(string name) => m_p.t.TryGetValue(Shader.PropertyToID(name), out var x) ? x : null;
     }
 
     public class Renderer : Component
@@ -204,8 +201,7 @@ namespace UnityEngine
             set { if (m_materials.Length == 0) m_materials = new Material[1]; m_materials[0] = value; }
         }
         public Material[] sharedMaterials { get => (Material[])m_materials.Clone(); set => m_materials = (Material[])value.Clone(); }
-        // Reading material(s) gives this renderer its own copies, once.
-        public Material material { get => Own(0); set => sharedMaterial = value; }
+        // Reading materials gives this renderer its own copies, once.
         public Material[] materials
         {
             get { for (int i = 0; i < m_materials.Length; i++) Own(i); return sharedMaterials; }
@@ -223,7 +219,6 @@ namespace UnityEngine
         public void GetPropertyBlock(MaterialPropertyBlock dest) => dest.m_p.CopyFrom(m_block);
 
         public Matrix4x4 localToWorldMatrix => transform.localToWorldMatrix;
-        public Matrix4x4 worldToLocalMatrix => transform.worldToLocalMatrix;
         public Bounds localBounds => LocalBounds();
         internal virtual Bounds LocalBounds() => default;
         // The local box's corners through the transform: a world-aligned box.
@@ -258,17 +253,6 @@ namespace UnityEngine
     public sealed class MeshFilter : Component
     {
         public Mesh sharedMesh;
-        [NonSerialized] Mesh m_instance;
-        // Reading mesh gives this filter its own copy, once.
-        public Mesh mesh
-        {
-            get
-            {
-                if (sharedMesh != null && sharedMesh != m_instance) { m_instance = Instantiate(sharedMesh); m_instance.name = sharedMesh.name + " Instance"; sharedMesh = m_instance; }
-                return sharedMesh;
-            }
-            set => sharedMesh = value;
-        }
     }
 
     public sealed class Light : Behaviour
@@ -342,9 +326,6 @@ namespace UnityEngine
             "vehicle", "character_net", "smoke", "skybox", "hitbox", "WaterVolume", null, null,
             null, null, null, null, null, null, null, null,
         };
-        public int value;
-        public static implicit operator int(LayerMask mask) => mask.value;
-        public static implicit operator LayerMask(int intVal) => new LayerMask { value = intVal };
         public static int NameToLayer(string layerName) => Array.IndexOf(s_names, layerName);
         public static string LayerToName(int layer) => layer >= 0 && layer < 32 ? s_names[layer] ?? "" : "";
     }
