@@ -12,7 +12,7 @@ namespace UnityEngine.Rendering
     public enum ReflectionProbeUsage { Off, BlendProbes }
     public enum BlendMode { One = 1, SrcAlpha = 5 }
     public enum CullMode { Off }
-    public enum IndexFormat { }
+    public enum IndexFormat { UInt16 }
 }
 
 namespace UnityEngine
