@@ -1,4 +1,3 @@
-using System.IO;
 using Xunit;
 
 namespace StarNav.Tests
@@ -36,7 +35,7 @@ namespace StarNav.Tests
         {
             string output = Session.Run(null, out string folder, "starnav hud");
             Assert.Contains("Compass HUD strip mode: on (wear it in the utility slot)", output);
-            Assert.Contains("HudStrip = true", Config(folder));
+            Assert.Contains("HudStrip = true", Session.Config(folder));
         }
 
         [Fact]
@@ -52,7 +51,7 @@ namespace StarNav.Tests
         public void LinesToggleWithTheSkyAndRefuseWithoutIt()
         {
             Assert.Contains("Constellation lines: on", Session.Run(Session.Sky, out string folder, "starnav lines"));
-            Assert.Contains("ShowConstellationLines = true", Config(folder));
+            Assert.Contains("ShowConstellationLines = true", Session.Config(folder));
             string off = Session.Run(Session.Debug, "starnav lines", "starnav time", "starnav sky");
             Assert.Equal(3, Count(off, "The star sky is off (StarSky=false in the config)."));
             string noDebug = Session.Run("[1 - General]\nStarSky = true\n", "starnav sky", "starnav items", "starnav free");
@@ -94,9 +93,6 @@ namespace StarNav.Tests
             Assert.Contains("Variant_1/Part_piece_groundtorch at (0.0, 0.9, 5.0)", output);
             Assert.Contains("Variant_512/Part_piece_groundtorch at (0.0, 0.9, 9.0)", output);
         }
-
-        private static string Config(string folder) =>
-            File.ReadAllText(Path.Combine(folder, "BepInEx", "config", "author.starnav.cfg"));
 
         private static int Count(string text, string part)
         {

@@ -49,6 +49,10 @@ namespace StarNav.Tests
             }
         }
 
+        // The config file that a run's working folder holds after it.
+        public static string Config(string folder) =>
+            File.ReadAllText(Path.Combine(folder, "BepInEx", "config", "author.starnav.cfg"));
+
         public const string Sky = "[1 - General]\nStarSky = true\nDebugCommands = true\n";
         public const string Debug = "[1 - General]\nDebugCommands = true\n";
     }

@@ -1,5 +1,4 @@
 using System.Globalization;
-using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using Xunit;
@@ -31,7 +30,7 @@ namespace StarNav.Tests
             Assert.Contains("test fans added (rotating layer", output);
             Assert.Contains("test fans removed", output);
             Assert.Contains("rot quad added at Sirius' position (cyan)", output);
-            string config = File.ReadAllText(Path.Combine(folder, "BepInEx", "config", "author.starnav.cfg"));
+            string config = Session.Config(folder);
             Assert.Contains("StarSize = 2", config);
             Assert.Contains("StarBrightness = 3", config);
             Assert.Contains("ForceAlwaysVisible = true", config);

@@ -1,4 +1,3 @@
-using System.IO;
 using Xunit;
 
 namespace StarNav.Tests
@@ -10,7 +9,7 @@ namespace StarNav.Tests
         {
             string output = Session.Run(null, out string folder);
             Assert.Contains("[Info   : StarNav] StarNav 1.3.0 loaded (compass on, star sky off)", output);
-            string config = File.ReadAllText(Path.Combine(folder, "BepInEx", "config", "author.starnav.cfg"));
+            string config = Session.Config(folder);
             foreach (string section in new[] { "[1 - General]", "[2 - World]", "[3 - Compass]", "[4 - Attunement]", "[5 - Viti]" })
                 Assert.Contains(section, config);
             Assert.DoesNotContain("[9 - Experimental star sky]", config);
@@ -23,7 +22,7 @@ namespace StarNav.Tests
             string output = Session.Run(Session.Sky, out string folder);
             Assert.Contains("StarNav 1.3.0 loaded (compass on, star sky on)", output);
             Assert.Contains("Star field built:", output);
-            string config = File.ReadAllText(Path.Combine(folder, "BepInEx", "config", "author.starnav.cfg"));
+            string config = Session.Config(folder);
             Assert.Contains("[9 - Experimental star sky]", config);
             Assert.Contains("StarSky = true", config);
         }
