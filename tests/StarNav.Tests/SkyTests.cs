@@ -50,7 +50,7 @@ namespace StarNav.Tests
         }
 
         [Fact]
-        public void YggdrasilIsDimmedOrHiddenAndRestoredOnce()
+        public void YggdrasilIsDimmedOrHiddenAndDimmedAgainAfterARelog()
         {
             string keep = Session.Run(null, "/wait 2", "/scene Yggdrasil");
             string dim = Session.Run("[2 - World]\nYggdrasil = Dim\nYggdrasilDimAmount = 0.5\n", "/wait 2", "/scene Yggdrasil", "/relog", "/wait 2", "/scene Yggdrasil");
