@@ -351,6 +351,7 @@ namespace StarNav
             // Restoring the matrix keeps the face and later draws from inheriting the halo's
             // rotation.
             GUI.matrix = oldMatrix;
+            GUI.DrawTexture(r, _haloRingTex, ScaleMode.StretchToFill, true);
         }
 
         private void DrawRaised()

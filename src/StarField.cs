@@ -644,7 +644,14 @@ namespace StarNav
             }
             if (_matrix.Count > 0)
             {
-                foreach (var m in _matrix) { Destroy(m); }
+                foreach (var m in _matrix)
+                {
+                    // Each quad's mesh and any fresh material go with it; the layers' own materials stay.
+                    var mat = m.GetComponent<MeshRenderer>().sharedMaterial;
+                    if (mat != _starMat && mat != _meteorMat) { Destroy(mat); }
+                    Destroy(m.GetComponent<MeshFilter>().sharedMesh);
+                    Destroy(m);
+                }
                 _matrix.Clear();
                 return "matrix removed";
             }
@@ -682,7 +689,14 @@ namespace StarNav
             }
             if (_matrix.Count > 0)
             {
-                foreach (var m in _matrix) { Destroy(m); }
+                foreach (var m in _matrix)
+                {
+                    // Each quad's mesh and any fresh material go with it; the layers' own materials stay.
+                    var mat = m.GetComponent<MeshRenderer>().sharedMaterial;
+                    if (mat != _starMat && mat != _meteorMat) { Destroy(mat); }
+                    Destroy(m.GetComponent<MeshFilter>().sharedMesh);
+                    Destroy(m);
+                }
                 _matrix.Clear();
                 return "matrix removed";
             }
@@ -706,7 +720,7 @@ namespace StarNav
         {
             if (_test4.Count > 0)
             {
-                foreach (var m in _test4) { Destroy(m); }
+                foreach (var m in _test4) { Destroy(m.GetComponent<MeshFilter>().sharedMesh); Destroy(m); }
                 _test4.Clear();
                 return "test singles removed";
             }
@@ -732,7 +746,7 @@ namespace StarNav
         public string ToggleTestRotQuad()
         {
             var existing = _rot.Find("TestRotQuad");
-            if (existing != null) { Destroy(existing.gameObject); return "rot quad removed"; }
+            if (existing != null) { Destroy(existing.GetComponent<MeshFilter>().sharedMesh); Destroy(existing.gameObject); return "rot quad removed"; }
             var m = new Mesh();
             float r = 0.20f;
             var dir = Astronomy.ToHorizon(StarCatalog.Stars[0].RaDeg, StarCatalog.Stars[0].DecDeg, StarNavPlugin.LatitudeDeg.Value, 0f);
@@ -750,7 +764,7 @@ namespace StarNav
         /// <summary>Diagnostics: toggles one mesh of 30 enlarged star fans, on the rotating or the fixed layer.</summary>
         public string ToggleTestFans(bool rotating)
         {
-            if (_testFans != null) { Destroy(_testFans); _testFans = null; return "test fans removed"; }
+            if (_testFans != null) { Destroy(_testFans.GetComponent<MeshFilter>().sharedMesh); Destroy(_testFans); _testFans = null; return "test fans removed"; }
             var sample = new List<StarRecord>();
             foreach (var s in StarCatalog.Stars)
             {
@@ -779,7 +793,7 @@ namespace StarNav
         /// <summary>Diagnostics: toggles a fixed magenta quad at the zenith.</summary>
         public void ToggleTestQuad()
         {
-            if (_testQuad != null) { Destroy(_testQuad); _testQuad = null; StarNavPlugin.Log.LogInfo("[test] quad removed"); return; }
+            if (_testQuad != null) { Destroy(_testQuad.GetComponent<MeshFilter>().sharedMesh); Destroy(_testQuad.GetComponent<MeshRenderer>().sharedMaterial); Destroy(_testQuad); _testQuad = null; StarNavPlugin.Log.LogInfo("[test] quad removed"); return; }
             var mesh = new Mesh();
             float r = 0.25f;
             // Straight up.
