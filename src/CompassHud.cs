@@ -214,7 +214,7 @@ namespace StarNav
                     if (inv != null)
                         foreach (ItemDrop.ItemData item in inv.GetAllItems())
                             if (item.m_equipped && item.m_shared != null
-                                && item.m_shared.m_name == "$item_starnav_compass")
+                                && item.m_shared.m_name == CompassItem.TokenName)
                                 pl.UnequipItem(item, false);
                 }
             }

@@ -322,8 +322,8 @@ public static class CompassItem
                     if (r <= 0.8f)
                     {
                         float angle = Mathf.Atan2(offset.x, offset.y);
-                        float cardinal = Mathf.Abs(Mathf.Repeat(angle + 0.7853982f, 1.5707964f) - 0.7853982f);
-                        float intercardinal = Mathf.Abs(Mathf.Repeat(angle + 0.3926991f, 0.7853982f) - 0.3926991f);
+                        float cardinal = Mathf.Abs(Mathf.Repeat(angle + Mathf.PI / 4f, Mathf.PI / 2f) - Mathf.PI / 4f);
+                        float intercardinal = Mathf.Abs(Mathf.Repeat(angle + Mathf.PI / 8f, Mathf.PI / 4f) - Mathf.PI / 8f);
                         float taper = Mathf.Clamp01((0.75f - r) / 0.75f);
                         if (cardinal < 0.11f * taper * 2.2f && r < 0.75f)
                         {
@@ -337,19 +337,19 @@ public static class CompassItem
                         {
                             c = brass;
                         }
-                        if (r > 0.72f && r < 0.78f && Mathf.Abs(Mathf.Repeat(angle, 0.3926991f) - 0.19634955f) > 0.16634955f)
+                        if (r > 0.72f && r < 0.78f && Mathf.Abs(Mathf.Repeat(angle, Mathf.PI / 8f) - Mathf.PI / 16f) > Mathf.PI / 16f - 0.03f)
                         {
                             c = ink;
                         }
                     }
-                    c.a = Mathf.Clamp01((0.98f - r) * 64f * 0.5f);
+                    c.a = Mathf.Clamp01((0.98f - r) * size * 0.5f);
                 }
                 pixels[y * size + x] = c;
             }
         }
         tex.SetPixels(pixels);
         tex.Apply(false, false);
-        s_icon = Sprite.Create(tex, new Rect(0f, 0f, 64f, 64f), new Vector2(0.5f, 0.5f), 100f);
+        s_icon = Sprite.Create(tex, new Rect(0f, 0f, size, size), new Vector2(0.5f, 0.5f), 100f);
         s_icon.name = "StarNav_CompassIcon";
         return s_icon;
     }

@@ -363,7 +363,7 @@ namespace StarNav
                         // camera lines are skipped.
                         StarField field = StarField.Instance;
                         Camera cam = StarField.MainCamera;
-                        args.Context.AddString("StarNav 1.3.0  star sky " + (StarNavPlugin.Enabled.Value ? "on" : "off"));
+                        args.Context.AddString($"{StarNavPlugin.NAME} {StarNavPlugin.VERSION}  star sky " + (StarNavPlugin.Enabled.Value ? "on" : "off"));
                         args.Context.AddString(string.Format("night {0:0.00}  day {1:0.00}  fog {2:0.0000}  clouds {3:0.00}  wet {4}  -> visibility {5:0.00}",
                             StarNavPlugin.SkyState.NightInt, StarNavPlugin.SkyState.DayInt, StarNavPlugin.SkyState.FogDensity, StarNavPlugin.SkyState.CloudOpacity,
                             StarNavPlugin.SkyState.Wet, field != null ? field.Visibility : 0f));
@@ -406,7 +406,7 @@ namespace StarNav
             for (int i = 0; i < elements.Count; i++)
             {
                 ItemDrop.ItemData item = inventory.GetItemAt(i, 0);
-                if (item == null || item.m_shared == null || item.m_shared.m_name != "$item_starnav_compass")
+                if (item == null || item.m_shared == null || item.m_shared.m_name != CompassItem.TokenName)
                     continue;
                 object element = elements[i];
                 // Found on the first compass match from the element's runtime type, then reused.

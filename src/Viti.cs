@@ -82,7 +82,7 @@ namespace StarNav
             GameObject source = FindPrefab(scene, BasePrefab);
             if (source == null)
             {
-                StarNavPlugin.Log.LogWarning("Viti: base prefab 'guard_stone' not found (yet)");
+                StarNavPlugin.Log.LogWarning($"Viti: base prefab '{BasePrefab}' not found (yet)");
                 return;
             }
 
@@ -301,7 +301,7 @@ namespace StarNav
                 changed |= ConfigurePiece(table, prefab, cost, bench, cost.Length == 2);
             }
             if (changed)
-                StarNavPlugin.Log.LogInfo($"Viti added to the hammer ({s_biomePrefabs.FindAll(table.m_pieces.Contains).Count} biome variants, 40 per local material × next beacon number, cap 10 per biome, workbench: {bench != null})");
+                StarNavPlugin.Log.LogInfo($"Viti added to the hammer ({s_biomePrefabs.FindAll(table.m_pieces.Contains).Count} biome variants, {VitiBuilding.BaseAmount} per local material × next beacon number, cap {VitiBuilding.BiomeLimit} per biome, workbench: {bench != null})");
 
             AddLocalization(Localization.instance);
         }
@@ -354,7 +354,7 @@ namespace StarNav
             // Every material gets the amount 40; Meadows, for example, becomes "Wood:40,Stone:40".
             // Territories missing from the switch throw.
             return string.Join(",", resources.Split(',')
-                .Select(resource => $"{resource}:40")
+                .Select(resource => $"{resource}:{VitiBuilding.BaseAmount}")
                 .ToArray());
         }
 
@@ -655,7 +655,7 @@ namespace StarNav
         {
             // The anchor sits inside the active variant, so it exists only when that territory's
             // body was built.
-            var anchor = transform.Find($"StarNav_Variants/Variant_{(int)biome}" + "/Viti flame origin");
+            var anchor = transform.Find($"StarNav_Variants/Variant_{(int)biome}/{VitiLooks.FlameOriginName}");
             VitiPiece.Register(key, transform.position, biome,
                 anchor != null ? anchor.position : transform.position + Vector3.up * VitiLooks.LegacyBeamHeightOffset(biome));
         }
@@ -851,7 +851,7 @@ namespace StarNav
         static bool Prefix(Recipe recipe, ref bool __result)
         {
             if (VitiPiece.FreeBuild && recipe != null && recipe.m_item != null
-                && recipe.m_item.m_itemData.m_shared.m_name == "$item_starnav_compass")
+                && recipe.m_item.m_itemData.m_shared.m_name == CompassItem.TokenName)
             {
                 __result = true;
                 return false;

@@ -249,7 +249,7 @@ namespace StarNav
                     // For example, width 2 and spread 20 give 4.8 + 0.46 = 5.26, plus 3 with no
                     // rain, then a ±7% pulse about 16 s long offset by phase; x is 1.22 times
                     // wider.
-                    var scale = Mathf.Clamp(width * 2.4f + (ceiling.y - flame.y) * 0.023f, 3f, 16f) + rainBoost;
+                    var scale = Mathf.Clamp(width * 2.4f + spread * 0.023f, 3f, 16f) + rainBoost;
                     scale *= 1f + 0.07f * Mathf.Sin(Time.time * 0.39f + phase);
                     fx.Halo.transform.localScale = new Vector3(scale * 1.22f, scale, 1f);
                     var tint = light;
