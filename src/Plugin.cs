@@ -17,7 +17,7 @@ namespace StarNav
         public static StarNavPlugin Instance;
 
         // 1 - General
-        public static ConfigEntry<bool> Enabled;
+        public static ConfigEntry<bool> StarSky;
         public static ConfigEntry<bool> DebugCommands;
 
         // 2 - World
@@ -69,7 +69,7 @@ namespace StarNav
             Instance = this;
             Log = Logger;
 
-            Enabled = Config.Bind("1 - General", "StarSky", false,
+            StarSky = Config.Bind("1 - General", "StarSky", false,
                 "EXPERIMENTAL: draw a real star sky (work in progress, off by default). The compass works without it.");
             DebugCommands = Config.Bind("1 - General", "DebugCommands", false,
                 "Expose the developer sub-commands of 'starnav' (test, matrix, sky, shader, queue, size, bright, force).");
@@ -79,7 +79,7 @@ namespace StarNav
                 new ConfigDescription("Brightness of the tree when Yggdrasil = Dim (1 = vanilla).",
                     new AcceptableValueRange<float>(0.05f, 1f)));
 
-            if (Enabled.Value)
+            if (StarSky.Value)
                 BindSkyOptions();
 
             EnableConsole = Config.Bind("1 - General", "EnableConsole", false,
@@ -119,7 +119,7 @@ namespace StarNav
             StarCatalog.PreloadAsync();
 
             Log.LogInfo(NAME + " " + VERSION + " loaded (compass on, star sky " +
-                (Enabled.Value ? "on" : "off") + ")");
+                (StarSky.Value ? "on" : "off") + ")");
         }
 
         private void BindSkyOptions()
@@ -246,7 +246,7 @@ namespace StarNav
             {
                 if (StarNavPlugin.Yggdrasil.Value != StarNavPlugin.YggdrasilMode.Keep)
                     YggdrasilTweak.Create();
-                if (StarNavPlugin.Enabled.Value) StarField.Create(__instance);
+                if (StarNavPlugin.StarSky.Value) StarField.Create(__instance);
             }
             catch (System.Exception ex)
             {

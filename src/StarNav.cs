@@ -40,7 +40,7 @@ namespace StarNav
         public static StarNavPlugin Instance;
 
         // General
-        public static ConfigEntry<bool> Enabled;       // master switch for the star sky
+        public static ConfigEntry<bool> StarSky;       // master switch for the star sky
         public static ConfigEntry<bool> DebugCommands; // expose the development sub-commands
 
         // World tweaks
@@ -181,7 +181,7 @@ namespace StarNav
 
             // This flag is read straight away to decide whether the sky options are bound.
             // Changing it therefore only affects which options exist after the next start.
-            Enabled = Config.Bind("1 - General", "StarSky", false,
+            StarSky = Config.Bind("1 - General", "StarSky", false,
                 "EXPERIMENTAL: draw a real star sky (work in progress, off by default). The compass works without it.");
             DebugCommands = Config.Bind("1 - General", "DebugCommands", false,
                 "Expose the developer sub-commands of 'starnav' (test, matrix, sky, shader, queue, size, bright, force).");
@@ -192,9 +192,9 @@ namespace StarNav
                     new AcceptableValueRange<float>(0.05f, 1f)));
 
             // Skipping BindSkyOptions leaves every star sky entry null, so code reading those
-            // entries must only run when Enabled is true, as the GameCamera patch ensures for
+            // entries must only run when StarSky is true, as the GameCamera patch ensures for
             // StarField.
-            if (Enabled.Value)
+            if (StarSky.Value)
                 BindSkyOptions();
 
             EnableConsole = Config.Bind("1 - General", "EnableConsole", false,
@@ -302,7 +302,7 @@ namespace StarNav
             StarCatalog.PreloadAsync();
             // Reports whether the sky was enabled at startup, which also tells whether the sky
             // options were bound.
-            Log.LogInfo($"{NAME} {VERSION} loaded (compass on, star sky {(Enabled.Value ? "on" : "off")})");
+            Log.LogInfo($"{NAME} {VERSION} loaded (compass on, star sky {(StarSky.Value ? "on" : "off")})");
         }
 
         /// <summary>
@@ -443,7 +443,7 @@ namespace StarNav
                     YggdrasilTweak.Create();
                 // This guard is also what keeps StarField from reading the sky options while they
                 // are unbound.
-                if (StarNavPlugin.Enabled.Value)
+                if (StarNavPlugin.StarSky.Value)
                     StarField.Create(__instance);
                 // The camera instance is passed to the beacons and the star field; the tree tweak
                 // is created without it.

@@ -49,10 +49,10 @@ namespace StarNav
                 // Words in this set are refused unless DebugCommands is on. The developer-only
                 // words items, where, free, look and pieces are not listed here, so each of those
                 // cases checks the flag itself.
-                var dev = new HashSet<string>{ "sky","shader","size","bright","force","matrix","matrix2","queue","test","test2","test3","test4","test5" };
+                var devOnly = new HashSet<string>{ "sky","shader","size","bright","force","matrix","matrix2","queue","test","test2","test3","test4","test5" };
                 // The developer check runs first, so a developer word typed with both flags off
                 // reports the DebugCommands message, not the star-sky message.
-                if (dev.Contains(sub) && !StarNavPlugin.DebugCommands.Value)
+                if (devOnly.Contains(sub) && !StarNavPlugin.DebugCommands.Value)
                 {
                     args.Context.AddString("Developer command; set DebugCommands=true in the config to enable.");
                     return;
@@ -60,8 +60,8 @@ namespace StarNav
                 // Words that need the star sky on: lines and time plus every word of the developer
                 // set. altars, viti, hud, tod, the developer-only words outside the set, and info
                 // are not blocked by StarSky=false.
-                var normal = new HashSet<string>{ "lines","time","sky","shader","size","bright","force","matrix","matrix2","queue","test","test2","test3","test4","test5" };
-                if (normal.Contains(sub) && !StarNavPlugin.Enabled.Value)
+                var skyOnly = new HashSet<string>{ "lines","time","sky","shader","size","bright","force","matrix","matrix2","queue","test","test2","test3","test4","test5" };
+                if (skyOnly.Contains(sub) && !StarNavPlugin.StarSky.Value)
                 {
                     args.Context.AddString("The star sky is off (StarSky=false in the config).");
                     return;
@@ -363,7 +363,7 @@ namespace StarNav
                         // camera lines are skipped.
                         StarField field = StarField.Instance;
                         Camera cam = StarField.MainCamera;
-                        args.Context.AddString($"{StarNavPlugin.NAME} {StarNavPlugin.VERSION}  star sky " + (StarNavPlugin.Enabled.Value ? "on" : "off"));
+                        args.Context.AddString($"{StarNavPlugin.NAME} {StarNavPlugin.VERSION}  star sky " + (StarNavPlugin.StarSky.Value ? "on" : "off"));
                         args.Context.AddString(string.Format("night {0:0.00}  day {1:0.00}  fog {2:0.0000}  clouds {3:0.00}  wet {4}  -> visibility {5:0.00}",
                             StarNavPlugin.SkyState.NightInt, StarNavPlugin.SkyState.DayInt, StarNavPlugin.SkyState.FogDensity, StarNavPlugin.SkyState.CloudOpacity,
                             StarNavPlugin.SkyState.Wet, field != null ? field.Visibility : 0f));

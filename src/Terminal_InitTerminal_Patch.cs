@@ -28,7 +28,7 @@ namespace StarNav
                         return;
                     }
                     HashSet<string> skyOnly = new HashSet<string> { "lines", "time", "sky", "shader", "size", "bright", "force", "matrix", "matrix2", "queue", "test", "test2", "test3", "test4", "test5" };
-                    if (skyOnly.Contains(sub) && !StarNavPlugin.Enabled.Value)
+                    if (skyOnly.Contains(sub) && !StarNavPlugin.StarSky.Value)
                     {
                         args.Context.AddString("The star sky is off (StarSky=false in the config).");
                         return;
@@ -136,7 +136,7 @@ namespace StarNav
                         default:
                             StarField sf = StarField.Instance;
                             Camera cam = StarField.MainCamera;
-                            args.Context.AddString("StarNav 1.0.0  star sky " + (StarNavPlugin.Enabled.Value ? "on" : "off"));
+                            args.Context.AddString("StarNav 1.0.0  star sky " + (StarNavPlugin.StarSky.Value ? "on" : "off"));
                             args.Context.AddString($"night {StarNavPlugin.SkyState.NightInt:0.00}  day {StarNavPlugin.SkyState.DayInt:0.00}  fog {StarNavPlugin.SkyState.FogDensity:0.0000}  clouds {StarNavPlugin.SkyState.CloudOpacity:0.00}  wet {StarNavPlugin.SkyState.Wet}  -> visibility {(sf != null ? sf.Visibility : 0f):0.00}");
                             if (sf != null) args.Context.AddString($"LST {sf.CurrentLstDeg:0.0}°");
                             if (cam != null) args.Context.AddString($"Looking heading {Astronomy.HeadingDeg(cam.transform.forward):000}°  alt {Astronomy.AltitudeDeg(cam.transform.forward):0}°  far plane {cam.farClipPlane:0}");
