@@ -165,13 +165,13 @@ namespace StarNav
             if (cam == null) return;
             StarField sf = StarField.Instance;
             if (sf.Visibility < 0.2f) return;
-            float dist;
-            StarRecord? near = sf.FindStarNear(cam.transform.forward, 2f, out dist);
+            float altitude;
+            StarRecord? near = sf.FindStarNear(cam.transform.forward, 2f, out altitude);
             if (near == null) return;
             StarRecord s = near.Value;
             _starLabel = "✦ " + s.Name;
             float heading = Astronomy.HeadingDeg(cam.transform.forward);
-            _starInfoText = s.Hip == 11767 ? "the Pole Star — true north" : string.Format("{0:0}° up, toward {1}", dist, CardinalName(heading));
+            _starInfoText = s.Hip == 11767 ? "the Pole Star — true north" : string.Format("{0:0}° up, toward {1}", altitude, CardinalName(heading));
         }
 
         private static string CardinalName(float heading)

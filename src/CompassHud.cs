@@ -245,25 +245,25 @@ namespace StarNav
                 float speed = vel.magnitude;
                 bool running = pl.IsRunning() && speed > 1f;
                 // Example: at speed 1.45, intensity is (1.45 - 0.2) / 2.5 = 0.5, so walking gives
-                // drunk = 0.175; running above speed 1 forces drunk to 1.
+                // agitate = 0.175; running above speed 1 forces agitate to 1.
                 float intensity = Mathf.Clamp01((speed - 0.2f) / 2.5f);
                 // The speed test keeps the running flag from shaking the needle while the player
                 // stands still.
-                float drunk = running ? 1f : intensity * 0.35f;
+                float agitate = running ? 1f : intensity * 0.35f;
 
                 // spring toward the target
-                float damping = Mathf.Lerp(3.2f, 1.2f, drunk);
+                float damping = Mathf.Lerp(3.2f, 1.2f, agitate);
                 // A spring of 40 per second squared with velocity damping; with an error of 90,
                 // zero velocity and a 0.016 s frame, the velocity gains 57.6 degrees per second.
                 _needleVel += (err * 40f - _needleVel * damping) * Time.deltaTime;
                 // motion noise
-                if (drunk > 0.001f)
+                if (agitate > 0.001f)
                 {
                     // Perlin values minus 0.5 lie roughly in -0.5..0.5; running samples them
                     // faster, so the wobble is quicker as well as larger.
                     float n1 = Mathf.PerlinNoise(Time.time * (running ? 9f : 3.5f), 0.37f) - 0.5f;
                     float n2 = Mathf.PerlinNoise(0.71f, Time.time * (running ? 14f : 5f)) - 0.5f;
-                    _needleVel += (n1 * 420f + n2 * 260f) * drunk * Time.deltaTime * 10f;
+                    _needleVel += (n1 * 420f + n2 * 260f) * agitate * Time.deltaTime * 10f;
                 }
                 // Wrapping here keeps the angle bounded however many turns the spring and noise
                 // add.
@@ -284,7 +284,7 @@ namespace StarNav
             if (StarField.Instance.Visibility < 0.2f) return;      // not a night sky, no naming
 
             // A miss leaves _starLabel empty; on a hit the out value is used in the info line.
-            StarRecord? star = StarField.Instance.FindStarNear(cam.transform.forward, 2f, out float dist);
+            StarRecord? star = StarField.Instance.FindStarNear(cam.transform.forward, 2f, out float altitude);
             if (star.HasValue)
             {
                 _starLabel = "✦ " + star.Value.Name;
@@ -292,8 +292,8 @@ namespace StarNav
                 // The star whose Hip is 11767 gets fixed text; every other star gets the out value
                 // and the cardinal word for the camera heading.
                 _starInfoText = star.Value.Hip == 11767
-                    ? $"the Pole Star — true north"
-                    : $"{dist:0}° up, toward {CardinalName(h)}";
+                    ? "the Pole Star — true north"
+                    : $"{altitude:0}° up, toward {CardinalName(h)}";
             }
         }
 
@@ -322,7 +322,7 @@ namespace StarNav
 
             // Final alpha is the configured strength times the raise fade times the breathing
             // factor (0.78 to 1.0).
-            float n = StarNavPlugin.HaloStrength.Value * a * breath;
+            float alpha = StarNavPlugin.HaloStrength.Value * a * breath;
 
             // The halo is 1.38 times the face size, centred on the same point, so it shows around
             // the face's rim.
@@ -346,7 +346,7 @@ namespace StarNav
             _haloAngle = Mathf.LerpAngle(_haloAngle, relA + noise, Time.deltaTime * 4f);
             var oldMatrix = GUI.matrix;
             GUIUtility.RotateAroundPivot(_haloAngle, new Vector2(cx, cy));
-            GUI.color = new Color(1f, 1f, 1f, n);
+            GUI.color = new Color(1f, 1f, 1f, alpha);
             GUI.DrawTexture(r, _haloLobeTex, ScaleMode.StretchToFill, true);
             // Restoring the matrix keeps the face and later draws from inheriting the halo's
             // rotation.
