@@ -27,7 +27,7 @@ namespace StarNav
         private int _skyLayer;      // layer the dome sits on; the chosen camera's cullingMask must include it
         private GameObject _testQuad;
         private GameObject _testFans;
-        private readonly List<UnityEngine.GameObject> _test4 = new List<UnityEngine.GameObject>();
+        private readonly List<UnityEngine.GameObject> _testSingles = new List<UnityEngine.GameObject>();
         private readonly List<UnityEngine.GameObject> _matrix = new List<UnityEngine.GameObject>();
         private const int AboveCloudsQueue = 2900;
         private const int Spokes = 8;               // triangle-fan wedge count per star (smooth disc at screen size)
@@ -718,10 +718,10 @@ namespace StarNav
         /// <summary>Diagnostics: toggles 30 single-star meshes on the rotating layer.</summary>
         public string ToggleTestSingles()
         {
-            if (_test4.Count > 0)
+            if (_testSingles.Count > 0)
             {
-                foreach (var m in _test4) { Destroy(m.GetComponent<MeshFilter>().sharedMesh); Destroy(m); }
-                _test4.Clear();
+                foreach (var m in _testSingles) { Destroy(m.GetComponent<MeshFilter>().sharedMesh); Destroy(m); }
+                _testSingles.Clear();
                 return "test singles removed";
             }
             var sample = new List<StarRecord>();
@@ -737,7 +737,7 @@ namespace StarNav
                 var m = BuildStarMesh(one, 0, 1, dirs, 12f, out var cols);
                 SetStarColor(cols, 0, Color.white);
                 m.colors = cols;
-                _test4.Add(MakeRenderer("TestSingle" + i, _rot, m, _brightMat).gameObject);
+                _testSingles.Add(MakeRenderer("TestSingle" + i, _rot, m, _brightMat).gameObject);
             }
             return "test singles added (30 meshes of 17 verts, rotating layer)";
         }
@@ -902,8 +902,8 @@ namespace StarNav
                 wave = Mathf.Max(0.15f, wave);
                 float twAlpha = Mathf.Clamp01(b.a * ext * v * wave);
                 // Near the horizon stars redden: strong red, dimmer green, dimmest blue.
-                float r2 = 1f - 0.35f * near * near;
-                SetStarColor(chunk.Colors, local, new Color(b.r, b.g * r2, b.b * r2 * r2, twAlpha));
+                float redden = 1f - 0.35f * near * near;
+                SetStarColor(chunk.Colors, local, new Color(b.r, b.g * redden, b.b * redden * redden, twAlpha));
             }
             foreach (var chunk in _brightChunks) { chunk.Mesh.colors = chunk.Colors; }
         }

@@ -116,8 +116,8 @@ namespace StarNav
 
             // The ward behaviour, its radius projector and its effect area are removed so the
             // beacon keeps only the stone's body and piece logic.
-            foreach (var private_area in prefab.GetComponentsInChildren<PrivateArea>(true))
-                UnityEngine.Object.DestroyImmediate(private_area);
+            foreach (var privateArea in prefab.GetComponentsInChildren<PrivateArea>(true))
+                UnityEngine.Object.DestroyImmediate(privateArea);
             foreach (var projector in prefab.GetComponentsInChildren<CircleProjector>(true))
                 UnityEngine.Object.DestroyImmediate(projector);
             foreach (var area in prefab.GetComponentsInChildren<EffectArea>(true))

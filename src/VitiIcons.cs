@@ -42,9 +42,9 @@ namespace StarNav
                     // from 0.28 toward the target's as the pixel's own saturation nears 0.77.
                     float iconSat = Mathf.Lerp(0.28f, targetSat, Mathf.Clamp01(sat * 1.3f));
                     Color tinted = Color.HSVToRGB(targetHue, iconSat, value);
-                    Color tinted32 = Color.Lerp(c, tinted, red);
-                    tinted32.a = c.a;
-                    pixels[i] = tinted32;
+                    Color blended = Color.Lerp(c, tinted, red);
+                    blended.a = c.a;
+                    pixels[i] = blended;
                 }
                 source = new Texture2D(s_source.width, s_source.height, TextureFormat.RGBA32, false)
                 {

@@ -216,12 +216,12 @@ namespace StarNav
                 var density = Mathf.Max(_cloudDensity, _rain);
                 // Signed distance of the eye from the contact along the surface normal; a negative
                 // value means the eye is below the layer.
-                var lateral = Vector3.Dot(eye - ceiling, normal);
+                var eyeHeight = Vector3.Dot(eye - ceiling, normal);
 
-                if (lateral < 0f)
+                if (eyeHeight < 0f)
                 {
                     // The eye is below the cloud layer: fade the beam out near the cloud base.
-                    var under = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01(-lateral / 4f));
+                    var under = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01(-eyeHeight / 4f));
                     // With height 40 and spread 20: density 0 gives tail 32, fadeStart 20 −
                     // min(24, 6.4) = 13.6, fadeEnd min(40, 52) = 40; density 1 gives tail 8,
                     // fadeStart 14, fadeEnd 28.
@@ -244,7 +244,7 @@ namespace StarNav
                     var rainBoost = Mathf.Lerp(3f, 9f, _rain);
                     // Pushed 0.24 off the surface toward the eye's side, and turned so the quad
                     // lies along the surface.
-                    fx.Halo.transform.position = ceiling + normal * (lateral >= 0f ? 0.24f : -0.24f);
+                    fx.Halo.transform.position = ceiling + normal * (eyeHeight >= 0f ? 0.24f : -0.24f);
                     fx.Halo.transform.rotation = Quaternion.LookRotation(-normal, Vector3.forward);
                     // For example, width 2 and spread 20 give 4.8 + 0.46 = 5.26, plus 3 with no
                     // rain, then a ±7% pulse about 16 s long offset by phase; x is 1.22 times
