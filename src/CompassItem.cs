@@ -112,14 +112,9 @@ public static class CompassItem
         {
             return;
         }
-        bool added = false;
         if (!db.m_items.Contains(compass))
         {
             db.m_items.Add(compass);
-            added = true;
-        }
-        if (added)
-        {
             s_updateRegisters?.Invoke(db, null);
         }
         if (s_recipe == null)

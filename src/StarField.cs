@@ -27,8 +27,8 @@ namespace StarNav
         private int _skyLayer;      // layer the dome sits on; the chosen camera's cullingMask must include it
         private GameObject _testQuad;
         private GameObject _testFans;
-        private readonly List<UnityEngine.GameObject> _testSingles = new List<UnityEngine.GameObject>();
-        private readonly List<UnityEngine.GameObject> _matrix = new List<UnityEngine.GameObject>();
+        private readonly List<GameObject> _testSingles = new List<GameObject>();
+        private readonly List<GameObject> _matrix = new List<GameObject>();
         private const int AboveCloudsQueue = 2900;
         private const int Spokes = 8;               // triangle-fan wedge count per star (smooth disc at screen size)
         private const int VertsPerStar = 1 + 2 * Spokes;
@@ -140,7 +140,7 @@ namespace StarNav
 
             // Rotate a reference point a little about the pole to find which way the rotation has to run.
             var seedHorizon = Astronomy.ToHorizon(0f, 0f, lat, 0f);
-            Vector3 seedWorld = (Quaternion.AngleAxis(10f, _pole) * seedHorizon);
+            Vector3 seedWorld = Quaternion.AngleAxis(10f, _pole) * seedHorizon;
             _poleSign = seedWorld.x < 0f ? +1 : -1;
 
             // Celestial layer: stars, constellation lines; rotates with LST.
@@ -997,8 +997,7 @@ namespace StarNav
             float headAngle = Mathf.Max(0f, tailAngle - lag);
             var tail = Quaternion.AngleAxis(tailAngle, _meteorAxis) * _meteorStart;
             var head = Quaternion.AngleAxis(headAngle, _meteorAxis) * _meteorStart;
-            var sideway = (tail + head);
-            sideway = Vector3.Cross(sideway.normalized, tail - head);   // across the motion
+            var sideway = Vector3.Cross((tail + head).normalized, tail - head);   // across the motion
             var across = sideway.normalized * Mathf.Tan(_meteorWidth * Mathf.Deg2Rad);
             var verts = new Vector3[4];
             verts[0] = head - across;

@@ -413,7 +413,7 @@ namespace StarNav
                 // If the lookup returns null, the ?. below skips the icon, and since the field
                 // stays null the lookup is tried again on the next compass.
                 if (s_equiped == null)
-                    s_equiped = HarmonyLib.AccessTools.Field(element.GetType(), "m_equiped");
+                    s_equiped = AccessTools.Field(element.GetType(), "m_equiped");
                 GameObject icon = s_equiped?.GetValue(element) as GameObject;
                 if (icon != null && icon.activeSelf != raised)
                     icon.SetActive(raised);
@@ -430,6 +430,6 @@ namespace StarNav
         /// Resolved once when the patch type initialises; it is null if HotkeyBar has no such
         /// field.
         /// </summary>
-        private static readonly System.Reflection.FieldInfo s_elements = HarmonyLib.AccessTools.Field(typeof(HotkeyBar), "m_elements");
+        private static readonly System.Reflection.FieldInfo s_elements = AccessTools.Field(typeof(HotkeyBar), "m_elements");
     }
 }

@@ -191,7 +191,7 @@ namespace StarNav
             return prefab;
         }
 
-        private static string VariantToken(Heightmap.Biome biome) => $"$piece_starnav_viti_{(int)biome}";
+        private static string VariantToken(Heightmap.Biome biome) => $"{TokenName}_{(int)biome}";
 
         /// <summary>
         /// A VitiBeacon component is the marker for every Viti prefab, both automatic and
