@@ -627,6 +627,21 @@ namespace StarNav
             StarNavPlugin.Log.LogInfo($"[state] vis={Visibility:0.00} night={StarNavPlugin.SkyState.NightInt:0.00} day={StarNavPlugin.SkyState.DayInt:0.00} fog={StarNavPlugin.SkyState.FogDensity:0.0000} cloud={StarNavPlugin.SkyState.CloudOpacity:0.00} lastEnv={Time.time - StarNavPlugin.SkyState.LastUpdate:0.0}s ago lst={_currentLst:0.0} pos={transform.position} scale={transform.localScale.x:0}");
         }
 
+        /// <summary>Removes the test objects of either matrix toggle.</summary>
+        private string RemoveMatrix()
+        {
+            foreach (var m in _matrix)
+            {
+                // Each quad's mesh and any fresh material go with it; the layers' own materials stay.
+                var mat = m.GetComponent<MeshRenderer>().sharedMaterial;
+                if (mat != _starMat && mat != _meteorMat) { Destroy(mat); }
+                Destroy(m.GetComponent<MeshFilter>().sharedMesh);
+                Destroy(m);
+            }
+            _matrix.Clear();
+            return "matrix removed";
+        }
+
         /// <summary>Diagnostics: toggles four test quads about 60 deg up (magenta = star material, green = fresh material, white = meteor material, cyan = fresh material with the star render queue).</summary>
         public string ToggleMatrix2()
         {
@@ -642,19 +657,7 @@ namespace StarNav
                 m.RecalculateBounds();
                 return m;
             }
-            if (_matrix.Count > 0)
-            {
-                foreach (var m in _matrix)
-                {
-                    // Each quad's mesh and any fresh material go with it; the layers' own materials stay.
-                    var mat = m.GetComponent<MeshRenderer>().sharedMaterial;
-                    if (mat != _starMat && mat != _meteorMat) { Destroy(mat); }
-                    Destroy(m.GetComponent<MeshFilter>().sharedMesh);
-                    Destroy(m);
-                }
-                _matrix.Clear();
-                return "matrix removed";
-            }
+            if (_matrix.Count > 0) { return RemoveMatrix(); }
             var N = new Vector3(0f, 0.87f, 0.5f);
             var E = new Vector3(0.5f, 0.87f, 0f);
             var S = new Vector3(0f, 0.87f, -0.5f);
@@ -687,19 +690,7 @@ namespace StarNav
                 m.RecalculateBounds();
                 return m;
             }
-            if (_matrix.Count > 0)
-            {
-                foreach (var m in _matrix)
-                {
-                    // Each quad's mesh and any fresh material go with it; the layers' own materials stay.
-                    var mat = m.GetComponent<MeshRenderer>().sharedMaterial;
-                    if (mat != _starMat && mat != _meteorMat) { Destroy(mat); }
-                    Destroy(m.GetComponent<MeshFilter>().sharedMesh);
-                    Destroy(m);
-                }
-                _matrix.Clear();
-                return "matrix removed";
-            }
+            if (_matrix.Count > 0) { return RemoveMatrix(); }
             var N = new Vector3(0f, 0.87f, 0.5f);
             var E = new Vector3(0.5f, 0.87f, 0f);
             var S = new Vector3(0f, 0.87f, -0.5f);
